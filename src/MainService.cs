@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Linq;
+using System.Net;
 using System.ServiceProcess;
 using WebSocketSharp.Server;
 
@@ -12,7 +13,7 @@ namespace Fentevan.Twain.Service
 
         private static MainService _Current;
         private IContainer components;
-        private readonly WebSocketServer _Server   = new WebSocketServer(56565);
+        private readonly WebSocketServer _Server   = new WebSocketServer(IPAddress.Loopback, 56565);
 
         #endregion
 

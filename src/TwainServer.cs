@@ -29,6 +29,7 @@ namespace Fentevan.Twain.Service
         private static readonly Timer _timer = new Timer(200);
         private static TwainSession _twain = InitTwain();
 
+        private static readonly object _ScanLock = new object();
         private static bool _ScanFlag = false;
         private static bool _HasDataFlag = false;
         #endregion
@@ -289,12 +290,18 @@ namespace Fentevan.Twain.Service
         /// <summary>
         /// 开始扫描
         /// </summary>
+        /// <param name="retry">启用失败时是否重新打开数据源再试一次</param>
         /// <returns></returns>
-        private static void DoScan()
+        private static void DoScan(bool retry = true)
         {
-            if (!_ScanFlag)
+            bool start;
+            lock (_ScanLock)
             {
+                start = !_ScanFlag;
                 _ScanFlag = true;
+            }
+            if (start)
+            {
                 try
                 {
                     if (_twain.State < 4)
@@ -305,11 +312,11 @@ namespace Fentevan.Twain.Service
 
                     if (_twain.State == 4)
                     {
+                        _HasDataFlag = false;
                         _timer.Start();
                         var rc = _twain.CurrentSource.Enable(SourceEnableMode.NoUI, false, MainService.GetServiceHandle());
                         if (rc == ReturnCode.Success)
                         {
-                            _HasDataFlag = false;
                             _timer.Stop();
                             return;
                         }
@@ -317,7 +324,14 @@ namespace Fentevan.Twain.Service
                         _twain.CurrentSource.Close();
                         InitTwainDataSource();
                         _ScanFlag = false;
-                        DoScan();
+                        if (retry)
+                        {
+                            DoScan(false);
+                        }
+                        else
+                        {
+                            MainService.Send(TwainMsg.G_关闭);
+                        }
                     }
                     else
                     {

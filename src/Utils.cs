@@ -144,6 +144,7 @@ namespace Fentevan.Twain.Service
                 catch (Exception ex)
                 {
                     Log(ex);
+                    throw;
                 }
             }
             return Size.Empty;

@@ -47,7 +47,12 @@ namespace Fentevan.Twain.Service.Tests
         {
             var closed = new BlockingCollection<bool>();
             using (var client = Connect())
+            using (var other = new WebSocket("ws://127.0.0.2:56565/twain"))
             {
+                //只在 127.0.0.1 上监听, 其他地址连不上
+                other.Log.Output = (d, f) => { };
+                other.Connect();
+                Assert.NotEqual(WebSocketState.Open, other.ReadyState);
                 client.OnClose += (s, e) => closed.Add(e.WasClean);
                 Process.Start("kill", File.ReadAllText(_LockFile).Trim()).WaitForExit();
                 Assert.True(closed.TryTake(out var wasClean, 10000) && wasClean);
@@ -69,6 +74,10 @@ namespace Fentevan.Twain.Service.Tests
         public void ScanWithoutScannerSendsCloseAndReopensAfterLastClient()
         {
             AddScanner("OTHER SCANNER", new Size(100, 100));
+            Assert.Equal(new[] { TwainMsg.G_关闭 }, Exchange(TwainMsg.S_扫描, TwainMsg.G_关闭));
+
+            //缺纸: 启用失败, 重试一次后返回关闭
+            AddScanner("EPSON DS-410");
             Assert.Equal(new[] { TwainMsg.G_关闭 }, Exchange(TwainMsg.S_扫描, TwainMsg.G_关闭));
 
             AddScanner("EPSON DS-410", new Size(100, 100));

@@ -1,6 +1,6 @@
 // 替身: NTwain 库(此处无法获得)的替代品, 只含 TwainServer 调用的成员。
 // 扫描仪也是替身: 环境变量 TWAIN_SCANNERS 所指文件夹中的每个子文件夹是一个数据源(以文件夹名命名),
-// 其中的文件按名称排序, 是进纸器中的各页; 传输时原样交出文件的字节。
+// 其中的文件按名称排序, 是进纸器中的各页; 传输时原样交出文件的字节。空文件夹是缺纸的扫描仪: 启用失败。
 using NTwain.Data;
 using System;
 using System.Collections;
@@ -164,10 +164,14 @@ namespace NTwain
         }
 
         /// <summary>
-        /// 启用数据源: 传输进纸器中的每一页后返回
+        /// 启用数据源: 进纸器中无纸时失败, 否则传输每一页后返回
         /// </summary>
         public ReturnCode Enable(SourceEnableMode mode, bool modal, IntPtr windowHandle)
         {
+            if (Directory.GetFiles(_Folder).Length == 0)
+            {
+                return ReturnCode.Failure;
+            }
             _Session.Transfer(_Folder);
             return ReturnCode.Success;
         }
