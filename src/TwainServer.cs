@@ -133,7 +133,7 @@ namespace Fentevan.Twain.Service
             {
                 try
                 {
-                    string isext = null;
+                    string imageMsg = null;
                     if (e.NativeData != IntPtr.Zero)
                     {
                         using (var istream = e.GetNativeImageStream())
@@ -146,8 +146,8 @@ namespace Fentevan.Twain.Service
                                     {
                                         using (MemoryStream stream = new MemoryStream())
                                         {
-                                            var ieg = ImageCodecInfo.GetImageEncoders().FirstOrDefault(x => x.MimeType.Contains("/png"));
-                                            if (ieg == null)
+                                            var pngEncoder = ImageCodecInfo.GetImageEncoders().FirstOrDefault(x => x.MimeType.Contains("/png"));
+                                            if (pngEncoder == null)
                                             {
                                                 res.Save(stream, ImageFormat.Png);
                                             }
@@ -158,11 +158,11 @@ namespace Fentevan.Twain.Service
                                                     using (EncoderParameter epara = new EncoderParameter(Encoder.Quality, 50L))
                                                     {
                                                         ep.Param[0] = epara;
-                                                        res.Save(stream, ieg, ep);
+                                                        res.Save(stream, pngEncoder, ep);
                                                     }
                                                 }
                                             }
-                                            isext = TwainMsg.F_返回图片 + Convert.ToBase64String(stream.ToArray());
+                                            imageMsg = TwainMsg.F_返回图片 + Convert.ToBase64String(stream.ToArray());
                                         }
                                     }
                                 }
@@ -170,10 +170,10 @@ namespace Fentevan.Twain.Service
                         }
                     }
 
-                    if (!string.IsNullOrEmpty(isext))
+                    if (!string.IsNullOrEmpty(imageMsg))
                     {
                         _HasDataFlag = true;
-                        MainService.Send(isext);
+                        MainService.Send(imageMsg);
                     }
                 }
                 catch (Exception ex)
