@@ -225,10 +225,10 @@ namespace Fentevan.Twain.Service
         {
             try
             {
-                var hwndTwainTest = FindWindow(null, "Epson Scan 2");
-                if (hwndTwainTest != IntPtr.Zero)
+                var hwndEpsonScan = FindWindow(null, "Epson Scan 2");
+                if (hwndEpsonScan != IntPtr.Zero)
                 {
-                    var hBtn = FindWindowEx(hwndTwainTest, IntPtr.Zero, null, "确定");
+                    var hBtn = FindWindowEx(hwndEpsonScan, IntPtr.Zero, null, "确定");
                     if (hBtn != IntPtr.Zero)
                     {
                         SendMessage(hBtn, 245, 0, 0);
